@@ -75,6 +75,7 @@ namespace CoreLibraryWrapper
         /// Builds a new native integer holding val.
         /// </summary>
         unsafe public CLIDataIntegerWrapper(int val)
+            : base(null)
         {
             try
             {
@@ -102,6 +103,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataIntegerWrapper(CLIDataInteger* data)
+            : base(null)
         {
             try
             {
@@ -117,6 +119,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataIntegerWrapper()
+            : base(null)
         {
             try
             {
@@ -168,6 +171,7 @@ namespace CoreLibraryWrapper
     public partial class CLIDataStringWrapper : CLIDataWrapper
     {
         unsafe public CLIDataStringWrapper(CLIDataString* data)
+            : base(null)
         {
             try
             {
@@ -182,6 +186,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataStringWrapper()
+            : base(null)
         {
             try
             {
@@ -235,6 +240,7 @@ namespace CoreLibraryWrapper
         /// The boolean value arrives as an int and is passed to the native constructor unchanged.
         /// </summary>
         unsafe public CLIDataBooleanWrapper(int val)
+            : base(null)
         {
             try
             {
@@ -260,6 +266,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataBooleanWrapper(CLIDataBoolean* data)
+            : base(null)
         {
             try
             {
@@ -274,6 +281,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataBooleanWrapper()
+            : base(null)
         {
             try
             {
@@ -320,6 +328,7 @@ namespace CoreLibraryWrapper
     public partial class CLIDataDateTimeWrapper : CLIDataWrapper
     {
         unsafe public CLIDataDateTimeWrapper(CLIDataDateTime* data)
+            : base(null)
         {
             try
             {
@@ -334,6 +343,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataDateTimeWrapper()
+            : base(null)
         {
             try
             {
@@ -380,6 +390,7 @@ namespace CoreLibraryWrapper
     public partial class CLIDataVectorWrapper : CLIDataWrapper
     {
         unsafe public CLIDataVectorWrapper(CLIDataVector* data)
+            : base(null)
         {
             try
             {
@@ -394,6 +405,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataVectorWrapper()
+            : base(null)
         {
             try
             {
@@ -442,6 +454,7 @@ namespace CoreLibraryWrapper
     public partial class CLIDataArrayWrapper : CLIDataWrapper
     {
         unsafe public CLIDataArrayWrapper(CLIDataArray* data)
+            : base(null)
         {
             try
             {
@@ -456,6 +469,7 @@ namespace CoreLibraryWrapper
 
 
         unsafe public CLIDataArrayWrapper()
+            : base(null)
         {
             try
             {

@@ -182,12 +182,12 @@ namespace TSMCLIPowerShell.Snapin
                 }
                 foreach (string key in CommandArgs.Keys)
                 {
-                    // This comparison is case-sensitive, unlike the table lookup, so a key spelled
-                    // "username" is forwarded again here.
-                    if (!key.Equals(ARGUMENT_USERNAME) && !key.Equals(ARGUMENT_PASSWORD) && !key.Equals(ARGUMENT_SAVETOFILE))
+                    // Case-insensitive like the table lookup, so a key spelled "username" is not
+                    // forwarded a second time.
+                    if (!key.Equals(ARGUMENT_USERNAME, StringComparison.InvariantCultureIgnoreCase) && !key.Equals(ARGUMENT_PASSWORD, StringComparison.InvariantCultureIgnoreCase) && !key.Equals(ARGUMENT_SAVETOFILE, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // ToString throws if a value is null.
-                        cliCommand.push_back(key, CommandArgs[key].ToString(), false);
+                        // A null value is sent empty.
+                        cliCommand.push_back(key, CommandArgs[key]?.ToString(), false);
                     }
                 }
 
@@ -197,7 +197,7 @@ namespace TSMCLIPowerShell.Snapin
             {
                 foreach (string key in CommandArgs.Keys)
                 {
-                    var actualValue = CommandArgs[key].ToString();
+                    var actualValue = CommandArgs[key]?.ToString();
                     // Dates are sent in sortable "s" form, e.g. 2020-01-02T03:04:05, independent
                     // of culture; PowerShell may wrap them in PSObject, hence the second check.
                     if (CommandArgs[key] is DateTime)
@@ -218,11 +218,20 @@ namespace TSMCLIPowerShell.Snapin
                 ParseAuthenticationParameters(cliCommand);
             }
 
-            cliData = tsmWrapper.ServiceWrapper(cliCommand);
+            try
+            {
+                cliData = tsmWrapper.ServiceWrapper(cliCommand);
 
-            PSObject psData = PSObjectConverter.ConvertFrom(cliData);
+                PSObject psData = PSObjectConverter.ConvertFrom(cliData);
 
-            WriteObject(psData);
+                WriteObject(psData);
+            }
+            finally
+            {
+                // The converted objects hold copies, so the native command and result go now.
+                cliCommand.Dispose();
+                cliData?.Dispose();
+            }
         }
         private static string GetAppResourcesDirectory()
         {
