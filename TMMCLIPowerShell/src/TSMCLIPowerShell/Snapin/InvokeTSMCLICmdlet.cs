@@ -236,20 +236,20 @@ namespace TSMCLIPowerShell.Snapin
         private static string GetAppResourcesDirectory()
         {
             //Get the directory of the assembly and remove the protocol part
-            string assemblyDirectory = Assembly.GetExecutingAssembly().GetName().CodeBase;
+            string assemblyPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
 
-            if (assemblyDirectory.StartsWith("file:///"))
+            if (assemblyPath.StartsWith("file:///"))
             {
-                assemblyDirectory = assemblyDirectory.Remove(0, "file:///".Length);
+                assemblyPath = assemblyPath.Remove(0, "file:///".Length);
             }
 
-            string logLocation = Path.GetDirectoryName(assemblyDirectory);
-            if (logLocation.StartsWith("file:\\"))
+            string resourcesDirectory = Path.GetDirectoryName(assemblyPath);
+            if (resourcesDirectory.StartsWith("file:\\"))
             {
-                logLocation = logLocation.Remove(0, "file:\\".Length);
+                resourcesDirectory = resourcesDirectory.Remove(0, "file:\\".Length);
             }
 
-            return logLocation;
+            return resourcesDirectory;
         }
         private static string GetLocalAppDataDirectory()
         {
