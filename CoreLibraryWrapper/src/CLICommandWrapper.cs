@@ -51,7 +51,7 @@ namespace CoreLibraryWrapper
 		/// </summary>
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (disposing == true)
+			if (disposing)
 			{
 				DisposeNative();
 			}

@@ -35,7 +35,7 @@ namespace CoreLibraryWrapper
             {
                 // A null block from the allocator leaves cliData null instead of calling the
                 // constructor through a null pointer.
-                cliData = (CLIData*)((allocated != null) ? allocated->DefaultConstructor() : null);
+                cliData = (allocated != null) ? allocated->DefaultConstructor() : null;
             }
             catch (Exception)
             {

@@ -110,8 +110,7 @@ namespace TSMCLIPowerShell.Snapin
             // rather than dropped.
             if (this.MyInvocation.BoundParameters.ContainsKey("LogLevel"))
             {
-                int loglevel = 0;
-                if (int.TryParse(LogLevel, out loglevel))
+                if (int.TryParse(LogLevel, out _))
                 {
                     cliCommand.push_back("__internal_loglevel", LogLevel, true);
                 }
